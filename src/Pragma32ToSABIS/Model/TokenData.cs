@@ -1,0 +1,9 @@
+namespace Pragma32ToSABIS.Model
+{
+    public class TokenData
+    {
+        public string access_token { get; set; }
+        public string token_type { get; set; }
+        public int expires_in { get; set; }
+    }
+}
