@@ -95,7 +95,7 @@ namespace Pragma32ToSABIS
             if (GlbSettings.LogToTmpFile)
                 WriteToLogFile("PostInvoice_" + ievp_InvoiceID.ToString() + "_Request.xml", xml);
 
-            if (!GlbSettings.WithoutSendingToSABIS)
+            if (!GlbSettings.WithoutSendingToSABIS && !GlbSettings.Term)
             {
                 string token = HttpClientHelper.GetToken();
                 if (token != "")
@@ -108,7 +108,7 @@ namespace Pragma32ToSABIS
 
                     string invoiceUIDTemp = "";
                     if (invoiceUID != null && invoiceUID != "")
-                        invoiceUIDTemp = @",""InvoiceUID"":" + invoiceUID;
+                        invoiceUIDTemp = @",""InvoiceUID"":""" + invoiceUID + @"""";
 
                     string jsonTxt = @"{""eInvoice"": """ + xml.Replace("\"", "\\\"") + @"""" + invoiceUIDTemp + @"}";
                     if (GlbSettings.LogToTmpFile)
@@ -300,14 +300,14 @@ namespace Pragma32ToSABIS
 
         public static void WriteToLogFile(string fileNameTemplate, string text)
         {
-            string tmpFileDir = AppContext.BaseDirectory + @"\" + @"Logs";
+            string tmpFileDir = System.IO.Path.Combine(AppContext.BaseDirectory, "Logs");
 
             if (!System.IO.Directory.Exists(tmpFileDir))
                 System.IO.Directory.CreateDirectory(tmpFileDir);
 
             DateTime dt = DateTime.Now;
 
-            System.IO.File.WriteAllText(tmpFileDir + @"\" + dt.ToString("yyyyMMdd_HHmmss") + "_" + fileNameTemplate, text);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(tmpFileDir, dt.ToString("yyyyMMdd_HHmmss") + "_" + fileNameTemplate), text);
         }
     }
 }
