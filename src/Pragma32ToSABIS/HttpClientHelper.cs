@@ -110,7 +110,7 @@ namespace Pragma32ToSABIS
                     if (invoiceUID != null && invoiceUID != "")
                         invoiceUIDTemp = @",""InvoiceUID"":""" + invoiceUID + @"""";
 
-                    string jsonTxt = @"{""eInvoice"": """ + xml.Replace("\"", "\\\"") + @"""" + invoiceUIDTemp + @"}";
+                    string jsonTxt = @"{""eInvoice"": """ + JsonEncodedText.Encode(xml, System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + @"""" + invoiceUIDTemp + @"}";
                     if (GlbSettings.LogToTmpFile)
                         WriteToLogFile("PostInvoice_" + ievp_InvoiceID.ToString() + "_Request.json", jsonTxt);
 

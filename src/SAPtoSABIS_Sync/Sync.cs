@@ -649,6 +649,10 @@ namespace Pragma32ToSABIS
 
                                         report = report + Add("<cac:AllowanceCharge>", 2);
                                         report = report + Add("<cbc:ChargeIndicator>" + ChargeIndicator.ToLower() + "</cbc:ChargeIndicator>", 3);
+                                        if (AllowanceChargeReasonCode != "")
+                                        {
+                                            report = report + Add("<cbc:AllowanceChargeReasonCode>" + AllowanceChargeReasonCode + "</cbc:AllowanceChargeReasonCode>", 3);
+                                        }
                                         if (AllowanceChargeReason != "")
                                         {
                                             report = report + Add("<cbc:AllowanceChargeReason>" + AllowanceChargeReason + "</cbc:AllowanceChargeReason>", 3);
@@ -667,7 +671,7 @@ namespace Pragma32ToSABIS
                                 }
 
 								report = report + Add("<cac:Item>", 2);
-								if (ItemDetailDescription != "")
+								if ((ItemDetailDescription != null) && (ItemDetailDescription != ""))
 								{
 									report = report + Add("<cbc:Description>" + ItemDetailDescription + "</cbc:Description>", 3);
 								}
@@ -753,6 +757,7 @@ namespace Pragma32ToSABIS
                 Console.WriteLine("Užklausiama SABIS pasikeitusių būsenų po: " + invoiceStateChangesOn.ToString());
 
                 DateTime executedOn = DateTime.Now;
+                bool statesStored = true;
 
 				List<Model.InvoiceStatesChanges> r = HttpClientHelper.GetInvoiceStatesChanges(invoiceStateChangesOn).Result;
                 if ((r != null) && (r.Count > 0)) 
@@ -792,6 +797,7 @@ namespace Pragma32ToSABIS
 							}
 							catch (Exception ex)
                             {
+                                statesStored = false;
                                 Console.WriteLine("Err (StatesChangesApp): " + ex.Message);
                             }
 						}
@@ -799,7 +805,8 @@ namespace Pragma32ToSABIS
                 }
 
                 
-                MDBQuery.LastStatesChangeOnUpd(executedOn);
+                if (statesStored)
+                    MDBQuery.LastStatesChangeOnUpd(executedOn);
             }
             catch (Exception ex)
             {

@@ -52,6 +52,12 @@ namespace Pragma32ToSABIS.Tests
             using var pragma = new Pragma(Pragma.SampleRows + "UPDATE IEVP_Par SET LastStatesChangesOn = '2024-06-01 00:00';");
             pragma.Run(new[] { "PostInvoice", "1.0.0.0", "1" });
 
+            // A state that can't be stored (the row is locked) is asked for again on the next run.
+            pragma.Execute("CREATE TRIGGER locked BEFORE UPDATE ON VPirkimai BEGIN SELECT RAISE(ABORT, 'locked'); END;");
+            pragma.Run(new[] { "GetInvoiceStatesChanges", "1.0.0.0" });
+            Assert.Equal("2024-06-01 00:00", pragma.Scalar("SELECT LastStatesChangesOn FROM IEVP_Par"));
+            pragma.Execute("DROP TRIGGER locked;");
+
             Assert.Equal(0, pragma.Run(new[] { "GetInvoiceStatesChanges", "1.0.0.0" }));
             Assert.Equal(11L, pragma.Scalar("SELECT BusenaID FROM VPirkimai WHERE IDokID = 101"));
             Assert.Equal("Pateikta (SABIS)", pragma.Scalar("SELECT Busena FROM VPirkimai WHERE IDokID = 101"));
@@ -154,7 +160,7 @@ namespace Pragma32ToSABIS.Tests
         [Fact]
         public void InvoiceXml_FollowsTheInvoiceData()
         {
-            using var pragma = new Pragma(Pragma.SampleRows + "UPDATE IEVP_Invoice SET AccountingSupplierName = 'A & B <C>' WHERE IEVP_InvoiceID = 2;");
+            using var pragma = new Pragma(Pragma.SampleRows + "UPDATE IEVP_Invoice SET AccountingSupplierName = 'A & B <C>', [Note] = 'Eilutė 1' || char(10) || 'C:\\Pragma' WHERE IEVP_InvoiceID = 2;");
             pragma.Run(new[] { "PostInvoice", "1.0.0.0", "1;2" });
             XElement full = Received(pragma, 1), plain = Received(pragma, 2);
 
@@ -163,11 +169,14 @@ namespace Pragma32ToSABIS.Tests
             Assert.Single(full.Element(Cac + "AccountingSupplierParty")!.Descendants(Cac + "PartyTaxScheme"));
             Assert.NotNull(full.Element(Cac + "Delivery"));
             Assert.NotNull(full.Element(Cac + "PayeeParty"));
+            Assert.Equal("95", (string?)full.Element(Cac + "InvoiceLine")!.Element(Cac + "AllowanceCharge")!.Element(Cbc + "AllowanceChargeReasonCode"));
 
             Assert.Empty(plain.Element(Cac + "AccountingSupplierParty")!.Descendants(Cac + "PartyTaxScheme"));
             Assert.Null(plain.Element(Cac + "Delivery"));
             Assert.Null(plain.Element(Cac + "PayeeParty"));
             Assert.Equal("A & B <C>", (string?)plain.Descendants(Cbc + "RegistrationName").First());
+            Assert.Equal("Eilutė 1\nC:\\Pragma", (string?)plain.Element(Cbc + "Note"));
+            Assert.Null(plain.Descendants(Cac + "Item").Single().Element(Cbc + "Description"));
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Pragma32ToSABIS.DataAccess
             Connection.Open();
             var mlDataSet = new DataSet();
             mDataAdapter.Fill(mlDataSet, "DT");
+            Connection.Close();
 
             return mlDataSet.Tables[0];
         }
@@ -26,6 +27,7 @@ namespace Pragma32ToSABIS.DataAccess
             Connection.Open();
             var mlDataSet = new DataSet();
             mDataAdapter.Fill(mlDataSet, "DT");
+            Connection.Close();
 
             return mlDataSet.Tables[0];
         }
@@ -38,6 +40,7 @@ namespace Pragma32ToSABIS.DataAccess
             Connection.Open();
             var mlDataSet = new DataSet();
             mDataAdapter.Fill(mlDataSet, "DT");
+            Connection.Close();
 
             return mlDataSet.Tables[0];
         }
@@ -50,6 +53,7 @@ namespace Pragma32ToSABIS.DataAccess
             Connection.Open();
             var mlDataSet = new DataSet();
             mDataAdapter.Fill(mlDataSet, "DT");
+            Connection.Close();
 
             return mlDataSet.Tables[0];
         }
@@ -62,6 +66,7 @@ namespace Pragma32ToSABIS.DataAccess
             Connection.Open();
             var mlDataSet = new DataSet();
             mDataAdapter.Fill(mlDataSet, "DT");
+            Connection.Close();
 
             return mlDataSet.Tables[0];
         }
@@ -74,6 +79,7 @@ namespace Pragma32ToSABIS.DataAccess
             Connection.Open();
             var mlDataSet = new DataSet();
             mDataAdapter.Fill(mlDataSet, "DT");
+            Connection.Close();
 
             return mlDataSet.Tables[0];
         }
@@ -234,6 +240,7 @@ namespace Pragma32ToSABIS.DataAccess
             {
                 LastStatesChangesOn = (DateTime)lastStatesChangesOn;
             }
+            Connection.Close();
 
             return LastStatesChangesOn; 
         }
@@ -246,6 +253,7 @@ namespace Pragma32ToSABIS.DataAccess
             var Command = new OleDbCommand(Query, Connection);
             Connection.Open();
             Command.ExecuteNonQuery();
+            Connection.Close();
         }
     }  
 }
