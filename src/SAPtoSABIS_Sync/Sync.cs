@@ -19,7 +19,7 @@ namespace Pragma32ToSABIS
 
         public int PostInvoice(string ievpIDString, string customizationPar)
         {
-            int x = 0;
+            int retCode = 0;
             try
             {
                 string[] ievpIDs = ievpIDString.Split(';');
@@ -32,9 +32,9 @@ namespace Pragma32ToSABIS
 
                 if (ievpIDString == "")
                 {
-                    x = -5;
+                    retCode = -5;
                     Console.WriteLine("Nenurodytas sąskaitos - faktūros ID");
-                    return x;
+                    return retCode;
                 }
                 
                 bool? errB = null;
@@ -49,9 +49,9 @@ namespace Pragma32ToSABIS
                             SyncInvoiceData(ievp_InvoiceID, ref errB, ref errMessageB);
                             if (errB.HasValue && errB.Value)
                             {
-                                if (x > -1)
+                                if (retCode > -1)
                                 {
-                                    x = -1;
+                                    retCode = -1;
                                 }
                                Console.WriteLine("Gauta klaida: \r\n" + errMessageB);
                             }
@@ -66,13 +66,13 @@ namespace Pragma32ToSABIS
                         }
                         else
                         {
-                            x = -5;
+                            retCode = -5;
                            Console.WriteLine("Nenurodytas sąskaitos - faktūros ID");
                         }
                     }
                     catch (Exception ex)
                     {
-                        x = -6;
+                        retCode = -6;
                        Console.WriteLine("Err: " + ex.ToString());
                     }
 
@@ -80,32 +80,32 @@ namespace Pragma32ToSABIS
             }
             catch (SystemException ex)
             {
-                x = -9;
+                retCode = -9;
                Console.WriteLine("Klaida: " + ex.Message);
-                return x;
+                return retCode;
             }
 
-            return x;
+            return retCode;
         }
 
         private string Add(string text, int tabCount = 0, bool withoutLastNewLine = false)
         {
-            string x = "";
+            string retVal = "";
             for (int i = 0; i < tabCount; i++)
             {
-                x = x + "";
+                retVal = retVal + "";
             }
 
             if (!withoutLastNewLine)
             {
-                x = x + text;
+                retVal = retVal + text;
             }
             else
             {
-                x = x + text;
+                retVal = retVal + text;
             }
 
-            return x;
+            return retVal;
         }
 
         private void DeleteTmpFiles()
@@ -115,7 +115,7 @@ namespace Pragma32ToSABIS
 
         public void SyncInvoiceData(long ievp_InvoiceID, ref bool? err, ref string errMessage)
         {
-            string postResult = "";
+            string invoiceUID = "";
             
             try
             {
@@ -146,7 +146,7 @@ namespace Pragma32ToSABIS
 
                     Console.WriteLine("---------------------------------------------------------");
 
-                    postResult = Helpers.ExtractStringFromDataRow(dr, "InvoiceUID");
+                    invoiceUID = Helpers.ExtractStringFromDataRow(dr, "InvoiceUID");
 
 						//XML start
 						report = report + Add("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
@@ -717,7 +717,7 @@ namespace Pragma32ToSABIS
 
                 try
                 {
-                    Console.WriteLine(HttpClientHelper.PostInvoice(ievp_InvoiceID, report, postResult).Result);
+                    Console.WriteLine(HttpClientHelper.PostInvoice(ievp_InvoiceID, report, invoiceUID).Result);
                 }
                 catch (Exception ex)
                 {
@@ -744,7 +744,7 @@ namespace Pragma32ToSABIS
 
         public int GetInvoiceStatesChanges(string par)
         {
-            int x = 0;
+            int retCode = 0;
             try
             {
                 DateTime invoiceStateChangesOn = new DateTime(2024, 05, 01);
@@ -759,8 +759,8 @@ namespace Pragma32ToSABIS
                 DateTime executedOn = DateTime.Now;
                 bool statesStored = true;
 
-				List<Model.InvoiceStatesChanges> r = HttpClientHelper.GetInvoiceStatesChanges(invoiceStateChangesOn).Result;
-                if ((r != null) && (r.Count > 0)) 
+				List<Model.InvoiceStatesChanges> invoiceStates = HttpClientHelper.GetInvoiceStatesChanges(invoiceStateChangesOn).Result;
+                if ((invoiceStates != null) && (invoiceStates.Count > 0)) 
                 {
 
                     /* RESPONSE:
@@ -776,11 +776,11 @@ namespace Pragma32ToSABIS
                          
                     */
 
-                    foreach(Model.InvoiceStatesChanges ssch in r)
+                    foreach(Model.InvoiceStatesChanges invState in invoiceStates)
                     {
 						Model.DataState schState = null;
 						DateTime schStateDate = DateTime.MinValue;
-                        foreach (Model.DataState ds in ssch.dataStates) //choice freshest
+                        foreach (Model.DataState ds in invState.dataStates) //choice freshest
                         {
                             if (schStateDate <= ds.date)
                             {
@@ -793,7 +793,7 @@ namespace Pragma32ToSABIS
                         {
 							try
 							{
-								MDBQuery.IEVP_InvoiceStatesChangesApp(ssch.invoiceUID, schState.state, schState.date, schState.system, schState.note);
+								MDBQuery.IEVP_InvoiceStatesChangesApp(invState.invoiceUID, schState.state, schState.date, schState.system, schState.note);
 							}
 							catch (Exception ex)
                             {
@@ -814,7 +814,7 @@ namespace Pragma32ToSABIS
 
                 Console.WriteLine(ex.Message);
             }
-            return x;
+            return retCode;
         }
 
     }
