@@ -14,11 +14,7 @@ namespace Pragma32ToSABIS
 
         public static TokenData? GetTokenData(string jsonContent)
         {
-            TokenData? tokenData = JsonSerializer.Deserialize<TokenData>(jsonContent);
-            if (tokenData != null)
-                return tokenData;
-            else
-                return null;
+            return JsonSerializer.Deserialize<TokenData>(jsonContent);
         }
         public static string ExtractBooleanStringFromDataRow(System.Data.DataRow dr, string fieldName)
         {

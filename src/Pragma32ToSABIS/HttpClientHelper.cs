@@ -15,7 +15,6 @@ namespace Pragma32ToSABIS
     {
         static System.Net.Http.HttpClient? httpClient;
         static TokenData? tokenData;
-        static string? token;
 
         public static Boolean InitHttpClient()
         {
@@ -132,11 +131,11 @@ namespace Pragma32ToSABIS
                         {
                             var responseContent = await response.Content.ReadAsStringAsync();
 
-                            var signinResponse = JsonSerializer.Deserialize<InvoiceUID>(responseContent);
-                            if (signinResponse != null && signinResponse.invoiceUID != null)
+                            var invoiceUIDResponse = JsonSerializer.Deserialize<InvoiceUID>(responseContent);
+                            if (invoiceUIDResponse != null && invoiceUIDResponse.invoiceUID != null)
                             {
-                                System.Console.WriteLine("SUCCESS InvoiceUID: " + signinResponse.invoiceUID.ToString() + " Response content: " + responseContent);
-                                invoiceUID = signinResponse.invoiceUID;
+                                System.Console.WriteLine("SUCCESS InvoiceUID: " + invoiceUIDResponse.invoiceUID + " Response content: " + responseContent);
+                                invoiceUID = invoiceUIDResponse.invoiceUID;
                             }
                             else
                             {

@@ -176,7 +176,7 @@ namespace Pragma32ToSABIS.DataAccess
             }
 
             string paPar1 = "";
-            paPar1 = "["+ invoiceUID.ToString() +"] " + Busena.ToString();
+            paPar1 = "["+ invoiceUID.ToString() +"] " + Busena;
 
             if (note != "")
             {
@@ -204,7 +204,7 @@ namespace Pragma32ToSABIS.DataAccess
             Connection.Close();
 
             string ErrorMessageUpd = "";
-            ErrorMessageUpd = "[" + invoiceUID.ToString() + "] " + Busena.ToString();
+            ErrorMessageUpd = "[" + invoiceUID.ToString() + "] " + Busena;
 
             if (note != "")
             {
